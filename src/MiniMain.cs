@@ -206,7 +206,7 @@ internal sealed class MiniWindow : Form {
         BeginInvoke(new Action(delegate {
             if (IsDisposed) return;
             // Keeps the bar within 0..100 even if a later read pushes the count past Size;
-            // Download throws once total exceeds Size, so 59282347 bytes gives exactly 100.
+            // Download throws once total exceeds Size, so exactly Size bytes gives 100.
             long size = ReleaseConfig.Size;
             bar.Value = Math.Max(0, Math.Min(100, (int)(bytes * 100 / size)));
             status.Text = "Baixando " + (bytes / 1048576.0).ToString("0.0") + " / " +
